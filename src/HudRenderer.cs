@@ -470,7 +470,7 @@ namespace PeakQuickBoard
         /// </summary>
         private static readonly Dictionary<string, object> EnumCache = new Dictionary<string, object>();
 
-        private static void SetEnum(object o, string name, string value)
+        internal static void SetEnum(object o, string name, string value)
         {
             try
             {
