@@ -10,7 +10,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
 
         public Object() { Engine.Objects.Add(this); }
 
@@ -101,6 +101,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
