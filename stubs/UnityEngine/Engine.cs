@@ -133,7 +133,7 @@ namespace UnityEngine
     /// <summary>The stand-in's player loop and input feed.</summary>
     public static class Engine
     {
-        public const float FrameTime = 1f / 60f;
+        public const float FrameTime = 1f / 64f;   // exact in binary, so times add up exactly
         internal const string DontDestroyScene = "DontDestroyOnLoad";
         internal static readonly List<Object> Objects = new List<Object>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
