@@ -111,7 +111,6 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime => Engine.FrameTime;
     }
 
     public static class Screen

@@ -244,7 +244,6 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetFloat(string property, float value) => _props[property] = value;
         public void SetColor(string property, Color value) => _props[property] = value;
-        public float GetFloat(string property) => _props.TryGetValue(property, out var v) && v is float f ? f : 0f;
     }
 
     public class Texture : Object
@@ -258,7 +257,6 @@ namespace UnityEngine
         readonly Color[] _pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 

@@ -73,6 +73,9 @@ public class JobTests
         Assert.Contains("\"Altitude: 250 m\"", screen);
         Assert.Contains("\"Ascent: Ascent III\"", screen);
         Assert.Matches("\"Time: 00:0[1-5]\"", screen);
+        Assert.Contains("(1703.8, 21.6, 197x32) DarumaDropOne-Regular SDF", screen);
+        Assert.Contains(UnityEngine.Resources.FindObjectsOfTypeAll(typeof(UnityEngine.Material)).Cast<UnityEngine.Material>(),
+            m => m.name == "DarumaDropOne-Regular SDF Material (PeakQuickBoard HUD)" && m.IsKeywordEnabled("OUTLINE_ON"));
 
         using var noTimer = new Play("Level", "[HUD]", "Timer = false");
         Assert.DoesNotContain("Time:", noTimer.Do("wait 1"));
