@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -37,7 +38,7 @@ internal sealed class UiKit
     private int _used;
     private GameObject _canvasGo;
     private Type _tmpUgui;
-    private Type _tmpText;
+    private MethodInfo _preferredLine, _preferredWrapped;   // TMP_Text.GetPreferredValues overloads
     private bool _failed;
     private Sprite _rounded, _roundedRing, _squareRing;
     private UnityEngine.Object _font;
@@ -58,8 +59,10 @@ internal sealed class UiKit
     {
         if (_failed) return false;
         _tmpUgui = Reflect.Type("TMPro.TextMeshProUGUI");
-        _tmpText = Reflect.Type("TMPro.TMP_Text");
-        if (_tmpUgui == null || _tmpText == null)
+        Type tmpText = Reflect.Type("TMPro.TMP_Text");
+        _preferredLine = Reflect.Method(tmpText, "GetPreferredValues", new[] { typeof(string) });
+        _preferredWrapped = Reflect.Method(tmpText, "GetPreferredValues", new[] { typeof(string), typeof(float), typeof(float) });
+        if (_tmpUgui == null || _preferredLine == null || _preferredWrapped == null)
         {
             _failed = true;
             return false;
@@ -198,8 +201,8 @@ internal sealed class UiKit
         Reflect.Set(_measurer, "fontSize", size);
         SetWrap(_measurer, width > 0f);
         return width > 0f
-            ? (Vector2)Reflect.Method(_tmpText, "GetPreferredValues", new[] { typeof(string), typeof(float), typeof(float) }).Invoke(_measurer, new object[] { text, width, 0f })
-            : (Vector2)Reflect.Method(_tmpText, "GetPreferredValues", new[] { typeof(string) }).Invoke(_measurer, new object[] { text });
+            ? (Vector2)_preferredWrapped.Invoke(_measurer, new object[] { text, width, 0f })
+            : (Vector2)_preferredLine.Invoke(_measurer, new object[] { text });
     }
 
     /// <summary>True on a left click inside; greyed and never clicked when not enabled.</summary>
