@@ -351,7 +351,8 @@ internal sealed class Hud
             bool pivot = _n[Root(t)].PivotRight;
             foreach (Side s in Enum.GetValues(typeof(Side)))
             {
-                if (SlotTaken(t, s)) continue;
+                // The target would lie on the dragged board's opposite side, so that side must be free too.
+                if (SlotTaken(t, s) || SlotTaken(_drag, Opposite(s))) continue;
                 var r = Attach(_n[t].Rect, n.Size, s, pivot);
                 // Distance is measured between top-left corners and must be under SnapDistance;
                 // the nearest free slot wins.

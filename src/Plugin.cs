@@ -391,7 +391,9 @@ namespace PeakQuickBoard
             string s0 = null, s1 = null, s2 = null;
             if (show && _showAltitude.Value)
             {
-                int a = inRun ? Mathf.RoundToInt(GameApi.AltitudeMeters ?? 1234f) : 1234;
+                // 1234 is only a preview outside a run; in a run with no altitude yet, none is made up.
+                float? alt = inRun ? GameApi.AltitudeMeters : 1234f;
+                string a = alt.HasValue ? Mathf.RoundToInt(alt.Value).ToString() : "--";
                 s0 = T("Altitude: " + a + " m", "Altitude : " + a + " m");
             }
             if (show && _showAscent.Value)

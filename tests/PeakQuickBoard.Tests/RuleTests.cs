@@ -48,6 +48,11 @@ public class RuleTests
         Assert.Contains("|-1:0:0.9938:", play.Settings);
         // Its centre near the screen's centre: centred.
         Assert.Contains("(887.5, ", Line(play.Do("drag 1790 70 920 70"), "Time:"));
+
+        // Above a board is no slot for a board with a child below it: that child would sit on the board.
+        using var child = new Play("Level");
+        child.Do("key F9", "drag 1800 100 64 600 shift", "drag 1800 30 82.2 564");
+        Assert.Contains("Layout = -1:0:", child.Settings);
     }
 
     [Fact]
