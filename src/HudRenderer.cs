@@ -23,13 +23,13 @@ namespace PeakQuickBoard
         /// <summary>
         /// Three HUD slots. Every index i passed in must be 0 to 2.
         /// </summary>
-        private readonly Component[] _texts = new Component[3];
+        private readonly Component[] _texts = new Component[Hud.Count];
 
         // The text currently set on each TMP text, and the size it measured to. Measuring calls
         // GetPreferredValues, which reformats the string and recalculates the layout, so it's too
         // expensive to do every frame.
-        private readonly string[] _lastText = new string[3];
-        private readonly Vector2[] _lastSize = new Vector2[3];
+        private readonly string[] _lastText = new string[Hud.Count];
+        private readonly Vector2[] _lastSize = new Vector2[Hud.Count];
         private float _lastFontSize = -1f;
 
         // The game's fonts, preferred first, and a cached outlined material per font.
@@ -38,11 +38,11 @@ namespace PeakQuickBoard
             new Dictionary<UnityEngine.Object, Material>();
 
         // What each text last got set to, so we never re-set an identical value.
-        private readonly bool[] _placedVisible = new bool[3];
-        private readonly string[] _placedText = new string[3];
-        private readonly Rect[] _placedRect = new Rect[3];
-        private readonly bool[] _placedRight = new bool[3];
-        private readonly bool[] _placedOnce = new bool[3];
+        private readonly bool[] _placedVisible = new bool[Hud.Count];
+        private readonly string[] _placedText = new string[Hud.Count];
+        private readonly Rect[] _placedRect = new Rect[Hud.Count];
+        private readonly bool[] _placedRight = new bool[Hud.Count];
+        private readonly bool[] _placedOnce = new bool[Hud.Count];
 
         private Type _tmpUgui;
         private Type _tmpText;
@@ -84,7 +84,7 @@ namespace PeakQuickBoard
                 // Draws above overlay canvases with a lower sorting order.
                 canvas.sortingOrder = 100;
 
-                for (var i = 0; i < 3; i++)
+                for (var i = 0; i < Hud.Count; i++)
                 {
                     var go = new GameObject("Text" + i, typeof(RectTransform));
                     go.transform.SetParent(_canvasGo.transform, false);

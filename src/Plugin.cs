@@ -60,7 +60,7 @@ namespace PeakQuickBoard
         // HUD
         private Hud _hud;
         private float _restartArmedUntil = -1f;
-        private readonly string[] _hudTexts = new string[3];
+        private readonly string[] _hudTexts = new string[Hud.Count];
 
         // État
         private bool _restartPending;
@@ -243,7 +243,7 @@ namespace PeakQuickBoard
         {
             // Only the Airport and Title scenes count as menus; any other scene arms the run
             // timer.
-            bool inMenu = scene.name == "Airport" || scene.name == "Title";
+            bool inMenu = scene.name == GameApi.AirportScene || scene.name == "Title";
             _runArmed = !inMenu;
             _runActive = false;
             _hudNextRefresh = 0f;
@@ -252,7 +252,7 @@ namespace PeakQuickBoard
             _fontScanTries = 0;
 
             // A restart continues only once the Airport scene has actually loaded.
-            if (_restartPending && scene.name == "Airport")
+            if (_restartPending && scene.name == GameApi.AirportScene)
                 StartCoroutine(AfterAirportLoaded());
         }
 
