@@ -215,7 +215,7 @@ internal static class GameApi
                 ? null
                 : Reflect.Type("Zorro.Core.SingletonAsset`1")?.MakeGenericType(_ascentDataType);
             var asset = Reflect.GetStatic(_ascentDataSingleton, "Instance");
-            if (Reflect.Get(asset, "ascents") is System.Collections.IList list)
+            if (Reflect.Get(asset, "ascents") is IList list)
             {
                 // Ascent 3 reads entry 5, and custom runs read entry 0. The bounds check skips
                 // indexes outside the list, for example ascent -3 gives -1.

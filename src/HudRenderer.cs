@@ -260,7 +260,7 @@ namespace PeakQuickBoard
                                  ?? Get(t, "fontSharedMaterial") as Material;
                     // Cache key: the font asset, or the text's shared material when there is no
                     // font, so each source gets one outlined copy.
-                    var source = font != null ? (UnityEngine.Object)font : srcMat;
+                    var source = font != null ? font : srcMat;
                     var mat = OutlinedMaterial(source, srcMat);
                     if (mat != null)
                         Set(t, "fontSharedMaterial", mat);
