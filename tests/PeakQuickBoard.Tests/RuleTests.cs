@@ -92,7 +92,7 @@ public class RuleTests
         Assert.DoesNotContain("Press F8", play.Do("network host", "wait 3", "key F8"));
         LoadingScreenHandler.loading = false;
         play.Do("key F8", "key F8", "key F8", "key F8", "wait 4");
-        Assert.Single(play.Log.Split('\n').Where(l => l.Contains("Restart requested")));
+        Assert.Single(play.Log.Split('\n'), l => l.Contains("Restart requested"));
     }
 
     [Fact]
