@@ -8,8 +8,8 @@ namespace PeakQuickBoard.Tests;
 public class JobTests
 {
     // Menu coordinates on the 1920x1080 screen (the menu opens centred).
-    const string KeysTab = "click 885 265", OptionsTab = "click 1034 265", DisplayTab = "click 1183 265";
-    const string FirstKey = "click 1100 330", LanguageButton = "click 1150 370", FontButton = "click 900 370";
+    internal const string KeysTab = "click 885 265", OptionsTab = "click 1034 265", DisplayTab = "click 1183 265";
+    internal const string FirstKey = "click 1100 330", LanguageButton = "click 1150 370", FontButton = "click 900 370";
 
     [Fact]
     public void Load_binds_the_settings_and_patches_the_game()
@@ -146,8 +146,8 @@ public class JobTests
         using var play = new Play("Level");
         // The timer board dragged off the group's left side (shift), then dropped beside the margin.
         string screen = play.Do("key F9", "drag 1800 100 64 600 shift", "wait 0.3");
-        Assert.Contains("(12, 589.6, ", screen.Split('\n').First(l => l.Contains("\"Time:")));
-        Assert.Contains("(1729.8, 21.6, ", screen.Split('\n').First(l => l.Contains("\"Altitude:")));
+        Assert.Contains("(12, 589.6, ", Play.Line(screen, "Time:"));
+        Assert.Contains("(1729.8, 21.6, ", Play.Line(screen, "Altitude:"));
         Assert.Contains("|-1:0:0.006", play.Settings);
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The engine stand-in's statics hold one game at a time.
@@ -38,6 +39,9 @@ public sealed class Play : IDisposable
         foreach (string c in commands) screen = Run(c);
         return screen;
     }
+
+    /// <summary>The screen's line that shows the text starting with <paramref name="text"/>.</summary>
+    public static string Line(string screen, string text) => screen.Split('\n').First(l => l.Contains("\"" + text));
 
     public void Dispose()
     {

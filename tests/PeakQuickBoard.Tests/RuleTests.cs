@@ -1,17 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Xunit;
+using static PeakQuickBoard.Tests.JobTests;
+using static PeakQuickBoard.Tests.Play;
 
 namespace PeakQuickBoard.Tests;
 
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
 public class RuleTests
 {
-    static string Line(string screen, string text) => screen.Split('\n').First(l => l.Contains("\"" + text));
-
     [Fact]
     public void A_bad_stored_layout_falls_back_to_the_default()
     {
@@ -117,7 +116,7 @@ public class RuleTests
         UnityEngine.Object.Destroy(Zorro.Core.SingletonAsset<AscentData>.Instance);
         Assert.Contains("Ascent: Ascent 6\"", Name(() => Ascents.currentAscent = 6));
         Assert.Contains("Ascent: Custom run\"", Name(() => RunSettings.IsCustomRun = true));
-        play.Do("key F9", "click 1034 265", "click 1150 370", "key F9");
+        play.Do("key F9", OptionsTab, LanguageButton, "key F9");
         Assert.Contains("Difficulté : Partie personnalisée\"", Line(play.Do("wait 0.3"), "Difficulté"));
     }
 
@@ -137,7 +136,7 @@ public class RuleTests
     {
         using var play = new Play("Airport", "[Keys]", "OpenBoardingPass = F8", "InviteFriends = None", "HideAll = None",
             "[Features]", "RestartRun = false");
-        string screen = play.Do("key F9", "click 885 265");
+        string screen = play.Do("key F9", KeysTab);
         Assert.Contains("\"F8\"", screen);
         Assert.DoesNotContain("(!)", screen);
     }
