@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace PeakQuickBoard;
@@ -44,16 +45,17 @@ internal static class Reflect
         return null;
     }
 
+    // Found once per type, name and kind (missing ones too): the HUD and the menu read and set members every frame.
+    private static readonly Dictionary<(Type, string, BindingFlags), MemberInfo> Members = new();
+
     private static MemberInfo Member(Type type, string name, BindingFlags kind)
     {
-        for (Type t = type; t != null; t = t.BaseType)
-        {
-            FieldInfo f = t.GetField(name, Any & ~(BindingFlags.Instance | BindingFlags.Static) | kind);
-            if (f != null) return f;
-            PropertyInfo p = t.GetProperty(name, Any & ~(BindingFlags.Instance | BindingFlags.Static) | kind);
-            if (p != null) return p;
-        }
-        return null;
+        if (Members.TryGetValue((type, name, kind), out MemberInfo known)) return known;
+        MemberInfo found = null;
+        for (Type t = type; t != null && found == null; t = t.BaseType)
+            found = (MemberInfo)t.GetField(name, Any & ~(BindingFlags.Instance | BindingFlags.Static) | kind)
+                    ?? t.GetProperty(name, Any & ~(BindingFlags.Instance | BindingFlags.Static) | kind);
+        return Members[(type, name, kind)] = found;
     }
 
     private static object Read(MemberInfo m, object target) =>
